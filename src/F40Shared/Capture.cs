@@ -79,10 +79,10 @@ namespace F40Shared
             Logger.LogIfError(ret, "fiAPI_AbortSequenceCapture");
         }
 
-        // PUBLIC: Fire the X-ray for the capturing device
-        public void FireLightSource()
+        // PUBLIC: Fire the X-ray for the capturing device; false when the exposure failed
+        public bool FireLightSource()
         {
-            _xray.Fire(_devId);
+            return _xray.Fire(_devId);
         }
 
         // Callback 180 (internal trigger, X-ray light):

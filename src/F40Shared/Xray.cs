@@ -172,8 +172,13 @@ namespace F40Shared
                 exposure = (uint)((_settings.UGy - _settings.G4maOf) / _settings.G4maSI + _settings.GfixOf4ma);
             }
 
-            SetPower(boardNum, (ushort)_settings.KVp, bigMa);
-            SetExposure(boardNum, exposure, 600, 600);
+            int retPower = SetPower(boardNum, (ushort)_settings.KVp, bigMa);
+            int retExposure = SetExposure(boardNum, exposure, 600, 600);
+            if (retPower != 0 || retExposure != 0)
+            {
+                Logger.Log($"SetXrayFireParameters Error : SetPower() returns {retPower}, SetExposure() returns {retExposure}", LogType.Info);
+                return false;
+            }
 
             Logger.Log($"SetXrayFireParameters(uGy={_settings.UGy}, kVp={_settings.KVp}) done", LogType.Info);
             return true;
@@ -213,9 +218,8 @@ namespace F40Shared
                 int iRetX;
                 iRetX = TriggerXray(boardNum);
                 Logger.Log($"TriggerXray(Brd={boardNum}, uGy={_settings.UGy}, kVp={_settings.KVp}) returns {iRetX}", LogType.Info);
+                return iRetX == 0;
             }
-
-            return true;
         }
     }
 }

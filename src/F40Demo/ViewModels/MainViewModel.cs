@@ -533,7 +533,7 @@ namespace F40Demo.ViewModels
         private void ExecuteFireXRay()
         {
             if (SelectedDevice == null) return;
-            _capture.FireLightSource();
+            if (!_capture.FireLightSource()) return;   // failed: Fire X-Ray stays enabled
             IsManualFire = false;
             FireXRayCommand.RaiseCanExecuteChanged();
         }
