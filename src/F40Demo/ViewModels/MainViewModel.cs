@@ -24,6 +24,7 @@ namespace F40Demo.ViewModels
         private readonly Capture _capture;
         private readonly Xray _xray;
         private NativeGrayscaleMp4Writer _videoWriter;
+        private readonly object _videoLock = new object();   // frames are written on a worker thread
         private int _numFrameBeforeRecording;
         private DispatcherTimer _tempTimer;
 
@@ -267,15 +268,18 @@ namespace F40Demo.ViewModels
                         UpdateHistogram(_capture.RawBuffer);
                 }));
 
-                if (IsRecording)
+                lock (_videoLock)
                 {
-                    try
+                    if (IsRecording)
                     {
-                        _videoWriter.WriteFrame(_capture.RawBuffer, 0);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Log("Video frame write failed: " + ex.Message, LogType.Error);
+                        try
+                        {
+                            _videoWriter?.WriteFrame(_capture.RawBuffer, 0);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Log("Video frame write failed: " + ex.Message, LogType.Error);
+                        }
                     }
                 }
             });
@@ -443,6 +447,15 @@ namespace F40Demo.ViewModels
 
             if (!IsRecording)
             {
+                // Reallocate buffers if device dimensions changed
+                if (_width != SelectedDevice.Width || _height != SelectedDevice.Height)
+                {
+                    _width = SelectedDevice.Width;
+                    _height = SelectedDevice.Height;
+                    _gray16Processed = new byte[_width * _height * 2];
+                    CreateOrResizeBitmap(_width, _height);
+                }
+
                 HasCapturedImage = false;
 
                 // Override NumFrame with 0 while recording; restored when recording stops
@@ -474,6 +487,8 @@ namespace F40Demo.ViewModels
                     catch (Exception ex)
                     {
                         Logger.Log("Failed to start recording: " + ex.Message, LogType.Error);
+                        _capture.AbortCapture(SelectedDevice.DeviceId);   // the SDK then reports 184
+                        _appSettings.Capture.NumFrame = _numFrameBeforeRecording;
                         IsRecording = false;
                         StatusText = "Recording failed to start";
                     }
@@ -573,18 +588,21 @@ namespace F40Demo.ViewModels
         {
             if (IsRecording)
             {
-                try
+                lock (_videoLock)
                 {
-                    _videoWriter?.Stop();
-                }
-                catch (Exception ex)
-                {
-                    Logger.Log("Failed to finalize recording: " + ex.Message, LogType.Error);
-                }
-                finally
-                {
-                    _videoWriter?.Dispose();
-                    _videoWriter = null;
+                    try
+                    {
+                        _videoWriter?.Stop();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("Failed to finalize recording: " + ex.Message, LogType.Error);
+                    }
+                    finally
+                    {
+                        _videoWriter?.Dispose();
+                        _videoWriter = null;
+                    }
                 }
 
                 IsRecording = false;
