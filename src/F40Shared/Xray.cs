@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using F40Shared;
 using System;
 using System.Reflection;
 using System.IO;
@@ -80,7 +79,7 @@ namespace F40Shared
         {
             try
             {
-                string assemblyPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "F40EngLib.dll");
+                string assemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "F40EngLib.dll");
                 if (!File.Exists(assemblyPath))
                 {
                     return null;
@@ -101,7 +100,7 @@ namespace F40Shared
             }
         }
 
-        // PUBLIC: Initalize xray sub system
+        // PUBLIC: Initialize xray sub system
         public bool Init()
         {
             if (initialized)
@@ -130,13 +129,9 @@ namespace F40Shared
                 return true;
             }
 
-            {
-                int tmpInitX = boardNum;
-                int ret = InitXray(ref tmpInitX);
-                boardNum = tmpInitX;
-                Logger.Log($"InitXray() returns {ret}. BoardNum = {boardNum}", LogType.Info);
-                if (ret == 0) initialized = true;
-            }
+            int ret = InitXray(ref boardNum);
+            Logger.Log($"InitXray() returns {ret}. BoardNum = {boardNum}", LogType.Info);
+            if (ret == 0) initialized = true;
 
             return initialized;
         }
@@ -214,12 +209,10 @@ namespace F40Shared
             }
             if (!SetXrayFireParameters((UInt16)_settings.UGy))
                 return false;
-            {
-                int iRetX;
-                iRetX = TriggerXray(boardNum);
-                Logger.Log($"TriggerXray(Brd={boardNum}, uGy={_settings.UGy}, kVp={_settings.KVp}) returns {iRetX}", LogType.Info);
-                return iRetX == 0;
-            }
+
+            int retTrigger = TriggerXray(boardNum);
+            Logger.Log($"TriggerXray(Brd={boardNum}, uGy={_settings.UGy}, kVp={_settings.KVp}) returns {retTrigger}", LogType.Info);
+            return retTrigger == 0;
         }
     }
 }
