@@ -422,7 +422,6 @@ namespace F40Demo.ViewModels
                 {
                     _width = SelectedDevice.Width;
                     _height = SelectedDevice.Height;
-                    _gray16Processed = null;
                     _gray16Processed = new byte[_width * _height * 2];
                     CreateOrResizeBitmap(_width, _height);
                 }
@@ -519,7 +518,7 @@ namespace F40Demo.ViewModels
         private void ExecuteShowDeviceInfo()
         {
 
-            var win = new F40Demo.Views.DeviceInfoDialog(
+            var win = new DeviceInfoDialog(
                 new DeviceInfoViewModel(SelectedDevice,_deviceSvc))
             {
                 Owner = Application.Current.MainWindow
@@ -530,7 +529,7 @@ namespace F40Demo.ViewModels
 
         private void ExecuteShowSettings()
         {
-            var win = new F40Demo.Views.SettingsDialog(
+            var win = new SettingsDialog(
                 new SettingsViewModel(SelectedDevice, _deviceSvc, _appSettings))
             {
                 Owner = Application.Current.MainWindow
@@ -793,7 +792,7 @@ namespace F40Demo.ViewModels
                 if (_bitmap?.PixelWidth == width && _bitmap?.PixelHeight == height)
                     return;
 
-                _bitmap = new WriteableBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Gray16, null);
+                _bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Gray16, null);
                 HasCapturedImage = false;
                 OnPropertyChanged(nameof(CapturedImage));
             }
@@ -910,8 +909,7 @@ namespace F40Demo.ViewModels
             int minLevelPixelCount = histogram[minLevel];
 
             // Degenerate: all pixels in one bin — nothing to equalise
-            int count = pixelCount;
-            if(count == minLevelPixelCount)
+            if (pixelCount == minLevelPixelCount)
             {
                 Array.Clear(_gray16Processed, 0, _gray16Processed.Length);
                 return;
@@ -919,8 +917,8 @@ namespace F40Demo.ViewModels
 
             // lookup[pixelValue] -> equalised pixelValue
             var lookup = new ushort[65536];
-            long accumulateCount = (long)0;
-            double scale = (double)(65535) / (pixelCount - minLevelPixelCount);
+            long accumulateCount = 0;
+            double scale = 65535.0 / (pixelCount - minLevelPixelCount);
 
             for (int i = 0; i < 65536; i++)
             {
@@ -931,7 +929,7 @@ namespace F40Demo.ViewModels
                 }
                 else
                 {
-                    int val = (int)Math.Round((double)(accumulateCount - minLevelPixelCount) * scale);
+                    int val = (int)Math.Round((accumulateCount - minLevelPixelCount) * scale);
                     lookup[i] = (ushort)Clamp(val, 0, 65535);
                 }
             }
