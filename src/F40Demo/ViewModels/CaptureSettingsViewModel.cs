@@ -247,14 +247,14 @@ namespace F40Demo.ViewModels
                 OnPropertyChanged(nameof(LightSourceIndex));
 
                 bool strobe = trigIdx == 1;
-                bool internal_ = trigIdx == 0;
-                bool dcBias = lightIdx == 1;
+                bool internalTrigger = trigIdx == 0;
+                bool xrayLight = lightIdx == 1;
 
                 FireSequences.Clear();
 
-                if (internal_)
+                if (internalTrigger)
                 {
-                    if (dcBias)
+                    if (xrayLight)
                     {
                         FireSequences.Add("App sends trigger + Delay1 + App fires x-ray + Delay2");
                         FireSequences.Add("App fires x-ray + Delay1 + App sends trigger + Delay2");
@@ -281,7 +281,7 @@ namespace F40Demo.ViewModels
                 }
                 else if (strobe)
                 {
-                    if (dcBias)
+                    if (xrayLight)
                     {
                         FireSequences.Add("App fires x-ray + Delay1");
                         IsIntTypeEnabled = true;
