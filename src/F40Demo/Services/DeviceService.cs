@@ -14,14 +14,14 @@ public class DeviceService : IDisposable
 {
     private bool _initialized;
 
-    private readonly F40Shared.CaptureSettings _captureSettings;
+    private readonly CaptureSettings _captureSettings;
 
     // Context handle passed to the SDK together with the callback. Freed in Exit().
     private GCHandle _callbackHandle;
 
     public event EventHandler<List<DeviceItem>>? DevicesEnumerated;
 
-    internal DeviceService(F40Shared.CaptureSettings captureSettings)
+    internal DeviceService(CaptureSettings captureSettings)
         => _captureSettings = captureSettings;
 
     /// <summary>
@@ -29,9 +29,7 @@ public class DeviceService : IDisposable
     /// </summary>
     public uint Initialize(nint hwnd, F40Api.EventCallbackFn callback, bool loadCorrData = false)
     {
-        uint ret = 0;
-
-        ret = F40Api.fiAPI_SetCorrectionFileFolder(_captureSettings.CorrectionFileFolder);
+        uint ret = F40Api.fiAPI_SetCorrectionFileFolder(_captureSettings.CorrectionFileFolder);
         Logger.LogIfError(ret, "fiAPI_SetCorrectionFileFolder");
 
         ret = F40Api.fiAPI_SetLogFileFolder(_captureSettings.LogFileFolder);
